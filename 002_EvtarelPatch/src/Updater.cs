@@ -8,6 +8,7 @@
  * thread can poll while these methods run.
  */
 using System.Net.Http;
+using System.Security.Cryptography;
 using System.Text.Json;
 
 namespace Evtarel.Patch;
@@ -260,5 +261,40 @@ public sealed partial class Updater
         // BytesDownloaded is the field reset before the downloads, not a value taken from the
         // plan.
         return new Result(written, plan.Objects, BytesDownloaded, deleted);
+    }
+
+    /// <summary>
+    /// Streams one object into <paramref name="part"/>, paced by Limiter, and checks its size and
+    /// SHA-256. A mismatch deletes the part file; HTTP errors and cancellation propagate as they are.
+    /// </summary>
+    public async Task DownloadObjectAsync(string sha, long size, string part, string displayPath, CancellationToken ct)
+    {
+        bool ok;
+        using (var resp = await http.GetAsync(U(Patch.ObjectPath(sha)), HttpCompletionOption.ResponseHeadersRead, ct))
+        {
+            resp.EnsureSuccessStatusCode();
+            await using var src = await resp.Content.ReadAsStreamAsync(ct);
+            await using var dst = new FileStream(part, FileMode.Create, FileAccess.Write, FileShare.None);
+            using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
+            var buf = new byte[81920];
+            long got = 0;
+            int n;
+            while ((n = await src.ReadAsync(buf, ct)) > 0)
+            {
+                await Limiter.WaitAsync(n, ct);
+                await dst.WriteAsync(buf.AsMemory(0, n), ct);
+                hash.AppendData(buf, 0, n);
+                got += n;
+                // The launcher's timer reads both counters from the UI thread.
+                Interlocked.Add(ref BytesDone, n);
+                Interlocked.Add(ref BytesDownloaded, n);
+            }
+            ok = got == size && Convert.ToHexStringLower(hash.GetHashAndReset()) == sha;
+        }
+        if (!ok)
+        {
+            File.Delete(part);
+            throw new InvalidDataException($"{displayPath} failed its SHA-256 check");
+        }
     }
 }
