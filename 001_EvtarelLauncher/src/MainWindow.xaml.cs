@@ -105,7 +105,7 @@ public partial class MainWindow : Window
         {
             var baseUri = Patch.Patch.CheckBaseUrl(_cfg.BaseUrl);
             _updater = new Updater(_http, baseUri, _cfg.Channel,
-                "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEJIKGQD5AgmU4AZ93WDsNvKEl0yzHvvdzi0lViH1cmH2SlsYb5FP2J9TLbkAuAzbzsAwLXM2MvKQpV6MIZlS7BQ==",
+                PublicKey.Spki,
                 Log.Write);
             var (m, news) = await _updater.FetchAsync(_cts.Token);
 
