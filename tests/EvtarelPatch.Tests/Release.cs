@@ -61,8 +61,9 @@ sealed class Release : IDisposable
         var list = files.Select(kv =>
         {
             var b = Encoding.UTF8.GetBytes(kv.Value);
-            Write(Patch.ObjectPath(Sha(b)), b);
-            return new ManifestFile(kv.Key, b.Length, Sha(b));
+            var sha = Sha(b);
+            Write(Patch.ObjectPath(sha), b);
+            return new ManifestFile(kv.Key, b.Length, sha);
         }).ToList();
         var m = new Manifest(manifestVersion ?? version, channel, DateTime.UtcNow, list[0].Path, null!, list);
         var bytes = JsonSerializer.SerializeToUtf8Bytes(m, Patch.Json);
