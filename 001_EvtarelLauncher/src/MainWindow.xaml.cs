@@ -98,8 +98,8 @@ public partial class MainWindow : Window
         SetMode(Mode.Busy, "CHECKING", "Contacting the update server...", R("Faint"));
         ErrorText.Visibility = Visibility.Collapsed;
         // Loaded before the try so the catch can still offer PLAY for an installed version.
-        var latest = LocalIndex.Load(Root);
-        InstalledText.Text = latest.Version ?? "not installed";
+        var installed = LocalIndex.Load(Root);
+        InstalledText.Text = installed.Version ?? "not installed";
 
         try
         {
@@ -127,16 +127,16 @@ public partial class MainWindow : Window
             Patch.Patch.Validate(m, Root);
             // Scan and Diff read the install folder, so they run on the thread pool; Diff also
             // gets the file names the local index records.
-            var plan = await Task.Run(() => Patch.Patch.Diff(m, _updater.Scan(Root, m, latest, false), latest.Files.Keys.ToList()));
+            var plan = await Task.Run(() => Patch.Patch.Diff(m, _updater.Scan(Root, m, installed, false), installed.Files.Keys.ToList()));
             SizeText.Text = plan.DownloadBytes > 0 ? Bytes(plan.DownloadBytes) : "-";
 
             // Play needs the same version and nothing to download. Install needs an index with no
             // version and no files, so a partial install with files but no version is offered as
             // Update. Example: matching version but one changed file gives Update with 1 file
             // changed.
-            if (latest.Version == m.Version && plan.Download.Count == 0)
+            if (installed.Version == m.Version && plan.Download.Count == 0)
                 SetMode(Mode.Play, "UP TO DATE", "Version " + m.Version + " is installed and ready.", R("Positive"));
-            else if (latest.Version == null && latest.Files.Count == 0)
+            else if (installed.Version == null && installed.Files.Count == 0)
                 SetMode(Mode.Install, "NOT INSTALLED", $"Install PACKOUT {m.Version} ({Bytes(plan.DownloadBytes)}).", R("Accent"));
             else
                 SetMode(Mode.Update, "UPDATE AVAILABLE", $"{plan.Download.Count} files changed, {Bytes(plan.DownloadBytes)} to download.", R("Accent"));
@@ -155,9 +155,9 @@ public partial class MainWindow : Window
             ShowError(offline ? "Cannot reach the update server. Check your connection." : e.Message);
             // With a version installed the game stays playable whatever the failure; without one
             // the button becomes RETRY.
-            if (latest.Version != null)
+            if (installed.Version != null)
                 SetMode(Mode.Play, offline ? "OFFLINE" : "UPDATE FAILED",
-                    "You can play the installed version " + latest.Version + ".", offline ? R("Muted") : R("Danger"));
+                    "You can play the installed version " + installed.Version + ".", offline ? R("Muted") : R("Danger"));
             else
                 SetMode(Mode.None, offline ? "OFFLINE" : "UPDATE FAILED", "The game is not installed yet. Try again when online.", R("Danger"));
         }
