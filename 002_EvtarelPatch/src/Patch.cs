@@ -219,10 +219,10 @@ public sealed class LocalIndex
         new(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>
-    /// The folder name is the same string as Patch.StateDir, so the index sits under a path that
-    /// IsProtected shields from deletion.
+    /// The folder is Patch.StateDir, so the index sits under a path that IsProtected shields from
+    /// deletion.
     /// </summary>
-    public static string PathFor(string root) => Path.Combine(root, ".evtarel", "index.json");
+    public static string PathFor(string root) => Path.Combine(root, Patch.StateDir, "index.json");
 
     /// <summary>A missing or unreadable index is a clean install, not an error.</summary>
     public static LocalIndex Load(string root)

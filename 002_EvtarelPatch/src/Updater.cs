@@ -173,7 +173,7 @@ public sealed partial class Updater
 
         // Download into a temp dir first, then move, so a dead patcher
         // does not leave a file half overwritten.
-        var tmp = Path.Combine(root, ".evtarel", "tmp");
+        var tmp = Path.Combine(root, Patch.StateDir, "tmp");
         Directory.CreateDirectory(tmp);
 
         Phase = "Downloading";
